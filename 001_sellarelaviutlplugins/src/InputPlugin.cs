@@ -470,8 +470,8 @@ namespace sellarel.aviutl.plugins
         }
 
         /// <summary>
-        /// Read-only snapshot of a media file's properties. Its fields start at zero and have no
-        /// setters here, so every value stays zero unless filled in elsewhere.
+        /// Read-only snapshot of a media file's properties, given its values when the file is
+        /// opened.
         /// </summary>
         class InputInfo
             : IInputInfo
@@ -483,6 +483,17 @@ namespace sellarel.aviutl.plugins
             int _imageFrameRateScale = 0;
             int _imageFrameCount = 0;
             int _audioSampleCount = 0;
+
+            public InputInfo(InputMediaFlags types, int width, int height, int rateBase, int rateScale, int frames, int samples)
+            {
+                this._types = types;
+                this._imageWidth = width;
+                this._imageHeight = height;
+                this._imageFrameRateBase = rateBase;
+                this._imageFrameRateScale = rateScale;
+                this._imageFrameCount = frames;
+                this._audioSampleCount = samples;
+            }
 
             public virtual InputMediaFlags InputTypes
             {
@@ -727,18 +738,18 @@ namespace sellarel.aviutl.plugins
                             if (infoSize >= 52)
                             {
                                 var siz = header->biSize;
-                                // The masks are read directly after biSize bytes, so biSize must
-                                // give the real header length.
-                                var biRBitMask = *(uint*)((byte*)header + siz);
+                                // The masks start right after the 40-byte BITMAPINFOHEADER part:
+                                // they follow it, or stand inside a larger (V3 to V5) header.
+                                var biRBitMask = *(uint*)((byte*)header + 40);
                                 if (biRBitMask == 0x7C00 &&
-                                    *((uint*)((byte*)header + siz) + 1) == 0x03e0 &&
-                                    *((uint*)((byte*)header + siz) + 2) == 0x001f)
+                                    *((uint*)((byte*)header + 40) + 1) == 0x03e0 &&
+                                    *((uint*)((byte*)header + 40) + 2) == 0x001f)
                                 {
                                     const int BiTotalSize = 56;
                                     // A fourth mask (alpha) is read only when the header is at
                                     // least 56 bytes; otherwise the format has no alpha.
                                     if (siz >= BiTotalSize &&
-                                        *((uint*)((byte*)header + siz) + 3) == 0x8000)
+                                        *((uint*)((byte*)header + 40) + 3) == 0x8000)
                                     {
                                         format = PixelFormat.Format16bppArgb1555;
                                     }
@@ -748,8 +759,8 @@ namespace sellarel.aviutl.plugins
                                     }
                                 }
                                 else if (biRBitMask == 0xF800 &&
-                                         *((uint*)((byte*)header + siz) + 1) == 0x07E0 &&
-                                         *((uint*)((byte*)header + siz) + 2) == 0x001f)
+                                         *((uint*)((byte*)header + 40) + 1) == 0x07E0 &&
+                                         *((uint*)((byte*)header + 40) + 2) == 0x001f)
                                 {
                                     format = PixelFormat.Format16bppRgb565;
                                 }
@@ -796,18 +807,18 @@ namespace sellarel.aviutl.plugins
                             if (infoSize >= 52)
                             {
                                 var siz = header->biSize;
-                                var biRBitMask = *(uint*)((byte*)header + siz);
+                                var biRBitMask = *(uint*)((byte*)header + 40);
                                 // Only the standard byte order of red, green and blue is accepted;
                                 // other masks give Undefined.
                                 if (biRBitMask == 0x00FF0000 &&
-                                    *((uint*)((byte*)header + siz) + 1) == 0x0000FF00 &&
-                                    *((uint*)((byte*)header + siz) + 2) == 0x000000FF)
+                                    *((uint*)((byte*)header + 40) + 1) == 0x0000FF00 &&
+                                    *((uint*)((byte*)header + 40) + 2) == 0x000000FF)
                                 {
                                     const int BiTotalSize = 56;
                                     // Alpha is taken into account only with a header of 56 bytes
                                     // or more and an alpha mask in the top byte.
                                     if (siz >= BiTotalSize &&
-                                        *((uint*)((byte*)header + siz) + 3) == 0xFF000000)
+                                        *((uint*)((byte*)header + 40) + 3) == 0xFF000000)
                                     {
                                         format = PixelFormat.Format32bppArgb;
                                     }

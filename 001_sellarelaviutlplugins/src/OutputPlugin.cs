@@ -12,6 +12,11 @@ namespace sellarel.aviutl.plugins
     public enum OutputFlags
     {
         /// <summary>
+        /// 出力できるストリームがありません。
+        /// </summary>
+        None = 0,
+
+        /// <summary>
         /// 映像ストリームが存在している必要があります。
         /// </summary>
         Video = 1,
@@ -484,7 +489,7 @@ namespace sellarel.aviutl.plugins
                 {
                     // The save-file path was allocated from the global heap and is freed before
                     // the struct that holds it is deleted.
-                    var savefile = (uint)nowInfoValue->savefile;
+                    var savefile = (long)nowInfoValue->savefile;
                     if (savefile != 0)
                     {
                         var ptr = new IntPtr(savefile);
