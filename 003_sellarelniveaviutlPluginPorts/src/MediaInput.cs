@@ -6,6 +6,7 @@ using System.IO;
 using nicoAE.Plugin.Interface;
 using nicoAE.Plugin.Utils;
 using sellarel.aviutl.plugins;
+using sellarel.nive2.aviutlPluginPorts;
 
 
 namespace sellarel.nive.aviutlPluginPorts
@@ -220,7 +221,7 @@ namespace sellarel.nive.aviutlPluginPorts
 
                 // One child layer per capability: video gets id 0, audio id 1, which feeds into
                 // each child's InputCode.
-                if ((flag & InputMediaFlags.Image) != 0)
+                if ((flag & InputMediaFlags.Video) != 0)
                     _mediaInputs.Add(new VideoMediaInput(this, _plugin, _host, 0));
 
                 if ((flag & InputMediaFlags.Audio) != 0)

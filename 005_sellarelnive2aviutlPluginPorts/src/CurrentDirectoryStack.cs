@@ -27,7 +27,7 @@ namespace sellarel.nive2.aviutlPluginPorts
         {
             try
             {
-                _curDirStack.Push(dirPath);
+                _curDirStack.Push(Directory.GetCurrentDirectory());
                 Directory.SetCurrentDirectory(dirPath);
             }
             catch
@@ -37,7 +37,8 @@ namespace sellarel.nive2.aviutlPluginPorts
             return true;
         }
         /// <summary>
-        /// Makes the most recently pushed path current; an empty stack returns false.
+        /// Goes back to the folder that was current before the last Push; an empty stack returns
+        /// false.
         /// </summary>
         public bool Pop()
         {
