@@ -7,7 +7,7 @@ mkdir -p bin
 for lib in kernel32 msvfw32 msacm32; do
     gcc -O2 -Wall -shared -fPIC -o bin/lib$lib.so stubs/native/$lib.c -ldl
 done
-gcc -O2 -Wall -shared -fPIC -fvisibility=hidden -o bin/aviread.aui stubs/native/aviread.c
+gcc -O2 -Wall -shared -fPIC -fvisibility=hidden -o bin/aviread.aui stubs/native/aviread.c -ldl
 gcc -O2 -Wall -shared -fPIC -fvisibility=hidden -o bin/aviwrite.auo stubs/native/aviwrite.c
 dotnet build tests/Tests.csproj -nologo -v q
 if [ "$1" != "--no-test" ]; then

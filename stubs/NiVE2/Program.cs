@@ -71,10 +71,17 @@ namespace NiVE2
             }
         }
 
+        /// <summary>The audio child's samples while it lasts, silence after it.</summary>
         public byte[] RenderingAudio(double time, double length)
         {
-            int samples = (int)Math.Round(length * 44100);
-            return (_audio != null) ? _audio.GetAudio(time, samples, this) : new byte[samples * 4];
+            var data = new byte[(int)Math.Round(length * 44100) * 4];
+            int available = (_audio == null) ? 0 : (int)Math.Min(data.Length / 4, Math.Round((_audio.Length - time) * 44100));
+            if (available > 0)
+            {
+                var part = _audio.GetAudio(time, available, this);
+                Array.Copy(part, data, Math.Min(part.Length, data.Length));
+            }
+            return data;
         }
     }
 

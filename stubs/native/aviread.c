@@ -1,6 +1,9 @@
 /* Stand-in for an AviUtl input plug-in (.aui): reads RIFF AVI files. It hands over the first video
    stream as stored (its format with any palette or masks, and its handler) and the first PCM audio
-   stream. Its settings (func_config) switch the audio stream off and on again. */
+   stream. Its settings (func_config) switch the audio stream off and on again; they are kept in a
+   file beside the plug-in (aviread.aui.ini). */
+#define _GNU_SOURCE
+#include <dlfcn.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -170,14 +173,37 @@ static BOOL func_is_keyframe(INPUT_HANDLE ih, int frame)
     return TRUE;
 }
 
+static FILE *open_settings(const char *mode)
+{
+    Dl_info info;
+    char path[4096];
+    if (dladdr((void *)&open_settings, &info) == 0)
+        return NULL;
+    snprintf(path, sizeof(path), "%s.ini", info.dli_fname);
+    return fopen(path, mode);
+}
+
 static BOOL func_config(HWND hwnd, HINSTANCE dll_hinst)
 {
     (void)hwnd; (void)dll_hinst;
     no_audio = !no_audio;
+    FILE *fp = open_settings("w");
+    if (fp != NULL) {
+        fputc(no_audio ? '1' : '0', fp);
+        fclose(fp);
+    }
     return TRUE;
 }
 
-static BOOL func_init(void) { return TRUE; }
+static BOOL func_init(void)
+{
+    FILE *fp = open_settings("r");
+    if (fp != NULL) {
+        no_audio = fgetc(fp) == '1';
+        fclose(fp);
+    }
+    return TRUE;
+}
 static BOOL func_exit(void) { return TRUE; }
 
 static INPUT_PLUGIN_TABLE table = {
