@@ -13,6 +13,8 @@ dotnet build tests/Tests.csproj -nologo -v q
 if [ "$1" != "--no-test" ]; then
     # Settings go to a folder of their own, not to the user's.
     export XDG_DATA_HOME="$(mktemp -d)"
-    xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" bin/Tests.dll -noshadow -xml bin/results.xml
+    status=0
+    xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" bin/Tests.dll -noshadow -xml bin/results.xml || status=$?
     python3 -c "import xml.etree.ElementTree as t; a = t.parse('bin/results.xml').getroot()[0].attrib; print(a['passed'], 'passed,', a['failed'], 'failed,', a['skipped'], 'skipped')"
+    exit $status
 fi

@@ -59,7 +59,11 @@ namespace Tests
             }))
             {
                 input.Initialize();
+                var folder = Path.GetDirectoryName(avi);
+                Directory.SetCurrentDirectory(folder);
                 Assert.True(input.Load(avi));
+                // Loading runs in the plug-in's folder and comes back.
+                Assert.Equal(folder, Directory.GetCurrentDirectory());
                 var children = input.GetChildInput();
                 Assert.Equal(2, children.Length);
                 Assert.True(children[0].HaveVideo && children[0].ChildCode == 0);
