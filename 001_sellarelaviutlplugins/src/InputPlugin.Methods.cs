@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -43,64 +42,18 @@ namespace sellarel.aviutl.plugins
             this._filePath = Path.GetFullPath(path);
             this._fileName = Path.GetFileName(this._filePath);
             HINSTANCE__* module;
-            this._pi = (INPUT_PLUGIN_TABLE*)LoadPluginTable(this._filePath, "GetInputPluginTable", out module);
+            this._pi = (INPUT_PLUGIN_TABLE*)NativeMethods.LoadPluginTable(this._filePath, "GetInputPluginTable", out module);
             this._hPlugin = module;
             this._types = (InputFlags)this._pi->flag;
             this._pluginName = Marshal.PtrToStringAnsi((IntPtr)this._pi->name);
-            this._fileFilter = ToFileFilter(this._pi->filefilter);
+            this._fileFilter = NativeMethods.ToFileFilter(this._pi->filefilter);
             this._pluginInfo = Marshal.PtrToStringAnsi((IntPtr)this._pi->information);
-            if (this._pi->func_init != null && Call<InitFunc>(this._pi->func_init)() == 0)
+            if (this._pi->func_init != null && NativeMethods.Call<InitFunc>(this._pi->func_init)() == 0)
             {
                 this.DisposeNoFinalizer();
                 throw new BadImageFormatException(this._fileName + " の初期化に失敗しました。", this._filePath);
             }
             this._pluginInitialized = true;
-        }
-
-        internal static unsafe T Call<T>(void* function)
-        {
-            return Marshal.GetDelegateForFunctionPointer<T>((IntPtr)function);
-        }
-
-        /// <summary>
-        /// Loads a plugin module and returns the table from its export procName; the module is
-        /// freed again when it has none.
-        /// </summary>
-        internal static unsafe void* LoadPluginTable(string path, string procName, out HINSTANCE__* module)
-        {
-            module = NativeMethods.LoadLibrary(path);
-            if (module == null)
-            {
-                throw new BadImageFormatException(Path.GetFileName(path) + " を読み込めません。", path);
-            }
-            var proc = NativeMethods.GetProcAddress(module, procName);
-            var table = (proc == null) ? null : Call<GetPluginTableFunc>(proc)();
-            if (table == null)
-            {
-                NativeMethods.FreeLibrary(module);
-                module = null;
-                throw new BadImageFormatException(Path.GetFileName(path) + " は AviUtl プラグインではありません。", path);
-            }
-            return table;
-        }
-
-        /// <summary>
-        /// Turns AviUtl's "A (*.a)\0*.a\0\0" into the "A (*.a)|*.a" form of file dialogs.
-        /// </summary>
-        internal static unsafe string ToFileFilter(sbyte* filter)
-        {
-            var parts = new List<string>();
-            while (filter != null && *filter != 0)
-            {
-                int length = 0;
-                while (filter[length] != 0)
-                {
-                    length++;
-                }
-                parts.Add(Marshal.PtrToStringAnsi((IntPtr)filter, length));
-                filter += length + 1;
-            }
-            return string.Join("|", parts);
         }
 
         internal static byte ClampByte(double value)
@@ -113,7 +66,7 @@ namespace sellarel.aviutl.plugins
             this.CloseMediaFile();
             if (this._pluginInitialized && this._pi->func_exit != null)
             {
-                Call<InitFunc>(this._pi->func_exit)();
+                NativeMethods.Call<InitFunc>(this._pi->func_exit)();
             }
             this._pluginInitialized = false;
             if (this._hPlugin != null)
@@ -130,7 +83,7 @@ namespace sellarel.aviutl.plugins
         public unsafe bool ShowConfig(IntPtr owner)
         {
             return this._pi->func_config != null &&
-                Call<ConfigFunc>(this._pi->func_config)(owner, (IntPtr)this._hPlugin) != 0;
+                NativeMethods.Call<ConfigFunc>(this._pi->func_config)(owner, (IntPtr)this._hPlugin) != 0;
         }
 
         /// <summary>
@@ -143,7 +96,7 @@ namespace sellarel.aviutl.plugins
             var file = Marshal.StringToHGlobalAnsi(path);
             try
             {
-                this._mediaHandle = Call<OpenFunc>(this._pi->func_open)((sbyte*)file);
+                this._mediaHandle = NativeMethods.Call<OpenFunc>(this._pi->func_open)((sbyte*)file);
             }
             finally
             {
@@ -155,7 +108,7 @@ namespace sellarel.aviutl.plugins
             }
             var ii = (INPUT_INFO*)NativeMethods.AllocMemory((uint)sizeof(INPUT_INFO));
             this._mediaInfoBase = ii;
-            if (Call<InfoGetFunc>(this._pi->func_info_get)(this._mediaHandle, ii) == 0)
+            if (NativeMethods.Call<InfoGetFunc>(this._pi->func_info_get)(this._mediaHandle, ii) == 0)
             {
                 this.CloseMediaFile();
                 return false;
@@ -249,7 +202,7 @@ namespace sellarel.aviutl.plugins
             this.CloseMediaFileAudio();
             if (this._mediaHandle != null)
             {
-                Call<CloseFunc>(this._pi->func_close)(this._mediaHandle);
+                NativeMethods.Call<CloseFunc>(this._pi->func_close)(this._mediaHandle);
                 this._mediaHandle = null;
             }
             if (this._mediaInfoBase != null)
@@ -287,7 +240,7 @@ namespace sellarel.aviutl.plugins
             fixed (byte* src = this._mediaImageBuffer)
             fixed (byte* dst = result)
             {
-                if (Call<ReadVideoFunc>(this._pi->func_read_video)(this._mediaHandle, frame, src) <= 0)
+                if (NativeMethods.Call<ReadVideoFunc>(this._pi->func_read_video)(this._mediaHandle, frame, src) <= 0)
                 {
                     return null;
                 }
@@ -431,7 +384,7 @@ namespace sellarel.aviutl.plugins
             {
                 return null;
             }
-            var read = Call<ReadAudioFunc>(this._pi->func_read_audio);
+            var read = NativeMethods.Call<ReadAudioFunc>(this._pi->func_read_audio);
             var result = new byte[length * ReferenceData.WaveFormat.nBlockAlign];
             if (this._mediaAudioHandle == null)
             {

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace sellarel.aviutl.plugins
@@ -171,7 +173,6 @@ namespace sellarel.aviutl.plugins
     {
         public const uint ICTYPE_VIDEO = 0x63646976; // 'vidc'
         public const ushort ICMODE_DECOMPRESS = 2;
-        public const uint ICM_DECOMPRESS_QUERY = 0x4000 + 11;
         public const uint ICM_DECOMPRESS_BEGIN = 0x4000 + 12;
         public const uint ICM_DECOMPRESS_END = 0x4000 + 14;
 
@@ -213,6 +214,52 @@ namespace sellarel.aviutl.plugins
 
         [DllImport("msacm32")]
         public static extern uint acmStreamClose(HACMSTREAM__* has, uint flags);
+
+        public static T Call<T>(void* function)
+        {
+            return Marshal.GetDelegateForFunctionPointer<T>((IntPtr)function);
+        }
+
+        /// <summary>
+        /// Loads a plugin module and returns the table from its export procName; the module is
+        /// freed again when it has none.
+        /// </summary>
+        public static void* LoadPluginTable(string path, string procName, out HINSTANCE__* module)
+        {
+            module = LoadLibrary(path);
+            if (module == null)
+            {
+                throw new BadImageFormatException(Path.GetFileName(path) + " を読み込めません。", path);
+            }
+            var proc = GetProcAddress(module, procName);
+            var table = (proc == null) ? null : Call<GetPluginTableFunc>(proc)();
+            if (table == null)
+            {
+                FreeLibrary(module);
+                module = null;
+                throw new BadImageFormatException(Path.GetFileName(path) + " は AviUtl プラグインではありません。", path);
+            }
+            return table;
+        }
+
+        /// <summary>
+        /// Turns AviUtl's "A (*.a)\0*.a\0\0" into the "A (*.a)|*.a" form of file dialogs.
+        /// </summary>
+        public static string ToFileFilter(sbyte* filter)
+        {
+            var parts = new List<string>();
+            while (filter != null && *filter != 0)
+            {
+                int length = 0;
+                while (filter[length] != 0)
+                {
+                    length++;
+                }
+                parts.Add(Marshal.PtrToStringAnsi((IntPtr)filter, length));
+                filter += length + 1;
+            }
+            return string.Join("|", parts);
+        }
 
         /// <summary>
         /// ゼロで埋めたメモリを確保します。

@@ -25,24 +25,24 @@ namespace sellarel.aviutl.plugins
             this._filePath = Path.GetFullPath(path);
             this._fileName = Path.GetFileName(this._filePath);
             HINSTANCE__* module;
-            this._pi = (OUTPUT_PLUGIN_TABLE*)InputPlugin.LoadPluginTable(this._filePath, "GetOutputPluginTable", out module);
+            this._pi = (OUTPUT_PLUGIN_TABLE*)NativeMethods.LoadPluginTable(this._filePath, "GetOutputPluginTable", out module);
             this._hPlugin = module;
             this._piRefCount = 1;
             this._types = (OutputFlags)this._pi->flag;
             this._pluginName = Marshal.PtrToStringAnsi((IntPtr)this._pi->name);
-            this._fileFilter = InputPlugin.ToFileFilter(this._pi->filefilter);
+            this._fileFilter = NativeMethods.ToFileFilter(this._pi->filefilter);
             this._pluginInfo = Marshal.PtrToStringAnsi((IntPtr)this._pi->information);
             this._hasConfig = this._pi->func_config != null;
             if (this._pi->func_init != null)
             {
-                InputPlugin.Call<InitFunc>(this._pi->func_init)();
+                NativeMethods.Call<InitFunc>(this._pi->func_init)();
             }
             if (this._pi->func_config_set != null && File.Exists(this.PluginConfigFilePath))
             {
                 var data = File.ReadAllBytes(this.PluginConfigFilePath);
                 fixed (byte* p = data)
                 {
-                    InputPlugin.Call<ConfigDataFunc>(this._pi->func_config_set)(p, data.Length);
+                    NativeMethods.Call<ConfigDataFunc>(this._pi->func_config_set)(p, data.Length);
                 }
             }
         }
@@ -56,10 +56,10 @@ namespace sellarel.aviutl.plugins
             {
                 return false;
             }
-            bool result = InputPlugin.Call<ConfigFunc>(this._pi->func_config)(owner, (IntPtr)this._hPlugin) != 0;
+            bool result = NativeMethods.Call<ConfigFunc>(this._pi->func_config)(owner, (IntPtr)this._hPlugin) != 0;
             if (this._pi->func_config_get != null)
             {
-                var get = InputPlugin.Call<ConfigDataFunc>(this._pi->func_config_get);
+                var get = NativeMethods.Call<ConfigDataFunc>(this._pi->func_config_get);
                 var data = new byte[get(null, 0)];
                 fixed (byte* p = data)
                 {
@@ -108,7 +108,7 @@ namespace sellarel.aviutl.plugins
             try
             {
                 this._outputing = true;
-                return InputPlugin.Call<OutputFunc>(this._pi->func_output)(oi) != 0;
+                return NativeMethods.Call<OutputFunc>(this._pi->func_output)(oi) != 0;
             }
             finally
             {
@@ -190,6 +190,8 @@ namespace sellarel.aviutl.plugins
             double kr = (matrix == Yuy2ColorMatrixType.BT709) ? 0.2126 : 0.299;
             double kb = (matrix == Yuy2ColorMatrixType.BT709) ? 0.0722 : 0.114;
             bool compressed = this._nowYuy2Scale == Yuy2ScaleType.Compressed;
+            double yScale = compressed ? 219.0 / 255 : 1, yOffset = compressed ? 16 : 0;
+            double cScale = compressed ? 224.0 / 255 : 1;
 
             for (int y = 0; y < height; y++)
             {
@@ -216,8 +218,6 @@ namespace sellarel.aviutl.plugins
                     }
                     double cb = (b - luma) / (2 * (1 - kb));
                     double cr = (r - luma) / (2 * (1 - kr));
-                    double yScale = compressed ? 219.0 / 255 : 1, yOffset = compressed ? 16 : 0;
-                    double cScale = compressed ? 224.0 / 255 : 1;
                     *(dest++) = InputPlugin.ClampByte(yOffset + yLeft * yScale);
                     *(dest++) = InputPlugin.ClampByte(128 + cb * cScale);
                     *(dest++) = InputPlugin.ClampByte(yOffset + yRight * yScale);

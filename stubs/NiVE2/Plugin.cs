@@ -109,8 +109,8 @@ namespace NiVE2.Utils.Threading
 namespace NiVE2.Utils.Cache
 {
     /// <summary>
-    /// The host's memory cache. The stand-in keeps weak references to what it is given and counts
-    /// the memory asked for; it frees nothing itself.
+    /// The host's memory cache. The stand-in host keeps no memory budget: it keeps weak
+    /// references to what it is given and frees nothing itself.
     /// </summary>
     public class CacheManager
     {
@@ -118,13 +118,10 @@ namespace NiVE2.Utils.Cache
 
         readonly List<WeakReference> _weakCache = new List<WeakReference>();
 
-        public long DemandedMemory { get; private set; }
-
         public void DemandTemporalMemory(long size)
         {
             lock (_weakCache)
             {
-                DemandedMemory += size;
                 _weakCache.RemoveAll(entry => !entry.IsAlive);
             }
         }
@@ -138,35 +135,19 @@ namespace NiVE2.Utils.Cache
         }
     }
 
-    /// <summary>Memory held for a while; the stand-in counts what is locked.</summary>
+    /// <summary>Memory held for a while; with no memory budget in the stand-in, locking holds nothing back.</summary>
     public class LockTemporalCache
     {
-        public static long LockedSize;
-
-        readonly long _dataSize;
-        bool _locked;
-
         public LockTemporalCache(long dataSize)
         {
-            _dataSize = dataSize;
         }
 
         public void Lock()
         {
-            if (!_locked)
-            {
-                _locked = true;
-                System.Threading.Interlocked.Add(ref LockedSize, _dataSize);
-            }
         }
 
         public void Unlock()
         {
-            if (_locked)
-            {
-                _locked = false;
-                System.Threading.Interlocked.Add(ref LockedSize, -_dataSize);
-            }
         }
     }
 }

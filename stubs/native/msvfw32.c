@@ -7,7 +7,6 @@
 #define ICERR_OK 0
 #define ICERR_BADFORMAT (-2)
 #define ICERR_UNSUPPORTED (-1)
-#define ICM_DECOMPRESS_QUERY (0x4000 + 11)
 #define ICM_DECOMPRESS_BEGIN (0x4000 + 12)
 #define ICM_DECOMPRESS_END (0x4000 + 14)
 
@@ -32,7 +31,6 @@ void *ICLocate(DWORD type, DWORD handler, BITMAPINFOHEADER *in, BITMAPINFOHEADER
 intptr_t ICSendMessage(void *hic, unsigned msg, void *dw1, void *dw2)
 {
     switch (msg) {
-    case ICM_DECOMPRESS_QUERY:
     case ICM_DECOMPRESS_BEGIN:
         return can_decompress(dw1, dw2) ? ICERR_OK : ICERR_BADFORMAT;
     case ICM_DECOMPRESS_END:
