@@ -214,6 +214,29 @@ namespace Tests
         }
 
         [Fact]
+        public void CancelledSettingRendersWithPluginChosenBefore()
+        {
+            var avi = NicoPluginTests.MakeAvi(out _);
+            LibraryConfig.Datas[LastPluginKey] = Avi.Auo;
+            LibraryConfig.Datas.Save();
+            var complete = new List<bool>();
+            using (var input = Import(avi))
+            using (var output = Output(new Composition(input.GetChildInput()[0], null, 1), Path.Combine(Path.GetDirectoryName(avi), "out.avi")))
+            // A failed render shows an error box; it is closed so that the test fails instead of waiting.
+            using (Dialogs.When("MessageBoxForm", f => { f.Close(); return true; }))
+            {
+                using (Dialogs.When("MediaOutputConfigDialog", f => { Dialogs.Click(f, "buttonCancel"); return true; }))
+                {
+                    output.Setting(IntPtr.Zero);
+                }
+                output.RenderingComplete += (aborted, failed) => { complete.Add(aborted); complete.Add(failed); };
+                output.StartRendering();
+                Assert.Equal(new[] { false, false }, complete);
+                Assert.Equal(10, Avi.Read(output.FileName).Frames.Count);
+            }
+        }
+
+        [Fact]
         public void AbortsFromHostAndFailsWithoutPlugin()
         {
             var avi = NicoPluginTests.MakeAvi(out _);

@@ -9,6 +9,11 @@ namespace sellarel.nive2.aviutlPluginPorts
 	public partial class MediaOutputConfigDialog : Form
 	{
 		OutputPlugin _plugin;
+		/// <summary>
+		/// The plugin handed in through Plugin. It stays its caller's: the dialog frees only the
+		/// plugins it loads itself.
+		/// </summary>
+		OutputPlugin _callerPlugin;
 		public OutputPlugin Plugin
 		{
 			get { return _plugin; }
@@ -18,7 +23,7 @@ namespace sellarel.nive2.aviutlPluginPorts
 					if(_plugin != null){
 						_plugin.Dispose();
 					}
-					_plugin = value;
+					_plugin = _callerPlugin = value;
 				}
 			}
 		}

@@ -62,7 +62,7 @@ namespace sellarel.nive2.aviutlPluginPorts
 
 		private void FreeOutputPlugin()
 		{
-			if(_plugin != null){
+			if(_plugin != null && _plugin != _callerPlugin){
 				try{
                     // DLL依存ファイルの解決のためにディレクトリを移動させる
                     CurrentDirectoryStack.Instance.Push(Path.GetDirectoryName(_plugin.PluginFilePath));
@@ -136,8 +136,9 @@ namespace sellarel.nive2.aviutlPluginPorts
 				LibraryConfig.Datas[LastYuy2ColorMatrixKeyName] = (Yuy2ColorMatrixType)comboYuy2ColorMatrix.SelectedIndex;
 				LibraryConfig.Datas[LastYuy2UVKeyName] = (Yuy2UVType)comboYuy2UV.SelectedIndex;
 
-				// On Cancel the plugin is freed and Plugin is null afterwards. On OK it stays
-				// loaded for the caller.
+				// On Cancel a plugin loaded in this dialog is freed and Plugin is null afterwards,
+				// while the one handed in through Plugin stays loaded for its caller. On OK it
+				// stays loaded for the caller.
 				if(this.DialogResult == DialogResult.Cancel){
 					FreeOutputPlugin();
 				}
@@ -167,8 +168,9 @@ namespace sellarel.nive2.aviutlPluginPorts
 
 				if(ofd.ShowDialog(this) == DialogResult.OK){
 					try{
-						// Loads the new plugin before freeing the old one, so a file that fails to
-						// load leaves the current plugin and the controls as they were.
+						// Loads the new plugin before freeing the old one (unless it was handed in),
+						// so a file that fails to load leaves the current plugin and the controls as
+						// they were.
 						OutputPlugin plg = LoadOutputPlugin(ofd.FileName);
 
 						FreeOutputPlugin();

@@ -271,7 +271,8 @@ namespace sellarel.nive2.aviutlPluginPorts
 				dialog.Plugin = this._plugin;
 
 				// The plugin is replaced only when the dialog returns a different one, so an
-				// unchanged choice keeps the loaded instance.
+				// unchanged choice keeps the loaded instance. The dialog leaves this instance loaded,
+				// so a cancelled dialog renders with it as before.
 				if (dialog.ShowDialog(Form.FromHandle(hwnd)) == DialogResult.OK &&
 					dialog.Plugin != this._plugin)
 				{
