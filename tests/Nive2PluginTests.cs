@@ -145,7 +145,8 @@ namespace Tests
                 Assert.Equal(44100.0, info.Rate);
                 var composition = new Composition(null, sound, 1);
                 Assert.Equal(new ArraySegment<byte>(audio, 2205 * 4, 400), new ArraySegment<byte>(sound.GetAudio(0.05, 100, composition)));
-                Assert.Equal(new byte[22060 * 4], sound.GetAudio(0, 22060, composition));
+                // More than the file holds: all of it from the start, then silence.
+                Assert.Equal(audio.Concat(new byte[10 * 4]), sound.GetAudio(0, 22060, composition));
             }
         }
 

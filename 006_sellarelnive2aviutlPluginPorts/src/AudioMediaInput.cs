@@ -140,8 +140,8 @@ namespace sellarel.nive2.aviutlPluginPorts
             {
                 this.BeginInput();
                 // The start sample is clamped so that pos + length does not run past the end of
-                // the file; if length is larger than the whole sample count, pos goes negative.
-                int pos = Math.Min((int)(time * SampleRate), _plugin.MediaFileInfo.InputAudioSampleCount - length);
+                // the file, and to 0 when length is larger than the whole sample count.
+                int pos = Math.Max(0, Math.Min((int)(time * SampleRate), _plugin.MediaFileInfo.InputAudioSampleCount - length));
 
                 // AviUtl入力プラグインからデータを受け取る時点でメモリを消費する
                 CacheManager.Manager.DemandTemporalMemory(dataSize);
