@@ -216,10 +216,8 @@ namespace sellarel.nive2.aviutlPluginPorts
                                                 // blending it over the empty target.
                                                 gr.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
                                                 gr.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-                                                // Nearest-neighbor sampling is used even though the
-                                                // quality settings are high; rate scales a draw made
-                                                // at the source size.
-                                                gr.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
+                                                // The draw is made at the source size and scaled by rate.
+                                                gr.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                                                 gr.ScaleTransform((float)rate, (float)rate, System.Drawing.Drawing2D.MatrixOrder.Append);
                                                 gr.DrawImage(mediaBmp, 0, 0, width, height);
                                             }
