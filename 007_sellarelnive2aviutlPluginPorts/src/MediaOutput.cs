@@ -254,9 +254,11 @@ namespace sellarel.nive2.aviutlPluginPorts
 			}
 			UpdatePluginInfo();
 
-			// When DefaultExtension is "", Path.ChangeExtension removes the existing extension
-			// rather than keeping it.
-			base.FileName = Path.ChangeExtension(base.FileName, this.DefaultExtension);
+			// When the plugin gives no extension, the current file name is left as it is.
+			if (this.DefaultExtension != "")
+			{
+				base.FileName = Path.ChangeExtension(base.FileName, this.DefaultExtension);
+			}
 
 			this._aborted = false;
 		}
