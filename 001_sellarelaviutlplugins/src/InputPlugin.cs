@@ -101,12 +101,12 @@ namespace sellarel.aviutl.plugins
     /// <summary>
     /// 出力の進捗を通知する関数を表します。
     /// </summary>
-    /// <param name="p0">現在のフレーム番号。</param>
-    /// <param name="p1">総フレーム数。</param>
+    /// <param name="now">現在のフレーム番号。</param>
+    /// <param name="total">総フレーム数。</param>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal unsafe delegate int RestTimeDispCallback(
-        int p0,
-        int p1);
+        int now,
+        int total);
 
     /// <summary>
     /// 中断ボタンが押されているか問う関数を表します。
@@ -126,52 +126,52 @@ namespace sellarel.aviutl.plugins
     /// <summary>
     /// フレームで使われているフラグを問う関数を表します。
     /// </summary>
-    /// <param name="p0">フレーム番号。</param>
+    /// <param name="frame">フレーム番号。</param>
     /// <returns>
     /// フレームのフラグ。
     /// </returns>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal unsafe delegate int GetFlagCallback(
-        int p0);
+        int frame);
 
     /// <summary>
     /// 画像データのポインタを取得するコマンドを発行します。
     /// </summary>
-    /// <param name="p0">画像データのポインタを取得したいフレーム番号。</param>
+    /// <param name="frame">画像データのポインタを取得したいフレーム番号。</param>
     /// <returns>
     /// 画像データへのポインタ。
     /// </returns>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal unsafe delegate void* GetVideoCallback(
-        int p0);
+        int frame);
 
     /// <summary>
     /// 指定した形式に変換された画像データのポインタを取得するコマンドを発行します。
     /// </summary>
-    /// <param name="p0">画像データのポインタを取得したいフレーム番号。</param>
-    /// <param name="p1">取得する画像データの形式。</param>
+    /// <param name="frame">画像データのポインタを取得したいフレーム番号。</param>
+    /// <param name="format">取得する画像データの形式。</param>
     /// <returns>
     /// 画像データへのポインタ。
     /// </returns>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal unsafe delegate void* GetVideoExCallback(
-        int p0,
-        uint p1);
+        int frame,
+        uint format);
 
     /// <summary>
     /// 音声データのポインタを取得するコマンドを発行します。
     /// </summary>
-    /// <param name="p0">音声データ先頭のサンプル番号。</param>
-    /// <param name="p1">取得する音声データ数。</param>
-    /// <param name="p2">実際に取得したデータ数を格納する領域へのポインタ。</param>
+    /// <param name="start">音声データ先頭のサンプル番号。</param>
+    /// <param name="length">取得する音声データ数。</param>
+    /// <param name="readed">実際に取得したデータ数を格納する領域へのポインタ。</param>
     /// <returns>
     /// 音声データへのポインタ。
     /// </returns>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal unsafe delegate void* GetAudioCallback(
-        int p0,
-        int p1,
-        int* p2);
+        int start,
+        int length,
+        int* readed);
 
     /// <summary>
     /// 映像フレームの追加フラグを表す列挙型です。
@@ -422,16 +422,11 @@ namespace sellarel.aviutl.plugins
         /// </summary>
         public unsafe bool HasConfig
         {
-            [return: MarshalAs(UnmanagedType.I1)]
             get
             {
                 // A plugin with no config function pointer has no settings dialog; any other value
                 // counts as having one.
-                if (this._pi->func_config == null)
-                {
-                    return false;
-                }
-                return true;
+                return this._pi->func_config != null;
             }
         }
 
@@ -559,7 +554,6 @@ namespace sellarel.aviutl.plugins
         /// </summary>
         public bool IsMediaFileOpened
         {
-            [return: MarshalAs(UnmanagedType.I1)]
             get
             {
                 // An open file is marked only by a non-null info object, not by the native media
@@ -595,16 +589,12 @@ namespace sellarel.aviutl.plugins
         /// </summary>
         public bool IsMediaFileYuy2
         {
-            [return: MarshalAs(UnmanagedType.I1)]
             get
             {
                 // Both conditions are needed: the codec field is not reset on close, so without
                 // the info check a closed YUY2 file would still report true.
-                if (this._mediaInfo != null &&
-                    this._mediaImageCodec == VideoCodec.Yuy2)
-                    return true;
-                else
-                    return false;
+                return this._mediaInfo != null &&
+                    this._mediaImageCodec == VideoCodec.Yuy2;
             }
         }
 
@@ -624,7 +614,6 @@ namespace sellarel.aviutl.plugins
         /// A negative height in a bitmap header marks rows stored top-down; a positive height means
         /// bottom-up.
         /// </summary>
-        [return: MarshalAs(UnmanagedType.I1)]
         static unsafe bool IsTopDownImageFormat(BITMAPV4HEADER* format)
         {
             if (format == null)
@@ -634,7 +623,6 @@ namespace sellarel.aviutl.plugins
             return format->bV4Height < 0;
         }
 
-        [return: MarshalAs(UnmanagedType.I1)]
         static unsafe bool IsTopDownImageFormat(tagBITMAPINFOHEADER* format)
         {
             if (format == null)
@@ -686,22 +674,12 @@ namespace sellarel.aviutl.plugins
                         format = PixelFormat.Format1bppIndexed;
                     }
                     break;
-                case 2:
-                    break;
-                case 3:
-                    break;
                 case 4:
                     // Needs 16 palette entries, 64 bytes, after the header.
                     if (infoSize >= header->biSize + 64)
                     {
                         format = PixelFormat.Format4bppIndexed;
                     }
-                    break;
-                case 5:
-                    break;
-                case 6:
-                    break;
-                case 7:
                     break;
                 case 8:
                     // Needs 256 palette entries, 1024 bytes, after the header.
@@ -710,26 +688,12 @@ namespace sellarel.aviutl.plugins
                         format = PixelFormat.Format8bppIndexed;
                     }
                     break;
-                case 9:
-                    break;
-                case 10:
-                    break;
-                case 11:
-                    break;
-                case 12:
-                    break;
-                case 13:
-                    break;
-                case 14:
-                    break;
-                case 15:
-                    break;
                 case 16:
                     // Plain 16-bit RGB is 5-5-5; any other 16-bit layout must be described by
                     // bitfield masks.
                     switch (header->biCompression)
                     {
-                        case 0:
+                        case BI_RGB:
                             format = PixelFormat.Format16bppRgb555;
                             break;
                         case BI_BITFIELDS:
@@ -737,7 +701,6 @@ namespace sellarel.aviutl.plugins
                             // needed before the masks can be read.
                             if (infoSize >= 52)
                             {
-                                var siz = header->biSize;
                                 // The masks start right after the 40-byte BITMAPINFOHEADER part:
                                 // they follow it, or stand inside a larger (V3 to V5) header.
                                 var biRBitMask = *(uint*)((byte*)header + 40);
@@ -748,7 +711,7 @@ namespace sellarel.aviutl.plugins
                                     const int BiTotalSize = 56;
                                     // A fourth mask (alpha) is read only when the header is at
                                     // least 56 bytes; otherwise the format has no alpha.
-                                    if (siz >= BiTotalSize &&
+                                    if (header->biSize >= BiTotalSize &&
                                         *((uint*)((byte*)header + 40) + 3) == 0x8000)
                                     {
                                         format = PixelFormat.Format16bppArgb1555;
@@ -768,45 +731,16 @@ namespace sellarel.aviutl.plugins
                             break;
                     }
                     break;
-                case 17:
-                    break;
-                case 18:
-                    break;
-                case 19:
-                    break;
-                case 20:
-                    break;
-                case 21:
-                    break;
-                case 22:
-                    break;
-                case 23:
-                    break;
-                case 25:
-                    break;
-                case 26:
-                    break;
-                case 27:
-                    break;
-                case 28:
-                    break;
-                case 29:
-                    break;
-                case 30:
-                    break;
-                case 31:
-                    break;
                 case 32:
                     // Plain 32-bit data is read as RGB with the fourth byte ignored.
                     switch (header->biCompression)
                     {
-                        case 0:
+                        case BI_RGB:
                             format = PixelFormat.Format32bppRgb;
                             break;
                         case BI_BITFIELDS:
                             if (infoSize >= 52)
                             {
-                                var siz = header->biSize;
                                 var biRBitMask = *(uint*)((byte*)header + 40);
                                 // Only the standard byte order of red, green and blue is accepted;
                                 // other masks give Undefined.
@@ -817,7 +751,7 @@ namespace sellarel.aviutl.plugins
                                     const int BiTotalSize = 56;
                                     // Alpha is taken into account only with a header of 56 bytes
                                     // or more and an alpha mask in the top byte.
-                                    if (siz >= BiTotalSize &&
+                                    if (header->biSize >= BiTotalSize &&
                                         *((uint*)((byte*)header + 40) + 3) == 0xFF000000)
                                     {
                                         format = PixelFormat.Format32bppArgb;
@@ -850,18 +784,9 @@ namespace sellarel.aviutl.plugins
         /// </summary>
         unsafe private void CloseMediaFileVideo()
         {
-            if (this._mediaImageDecompressBuffer != null)
-            {
-                this._mediaImageDecompressBuffer = null;
-            }
-            if (this._mediaImageBuffer != null)
-            {
-                this._mediaImageBuffer = null;
-            }
-            if (this._mediaImageLineSwapBuffer != null)
-            {
-                this._mediaImageLineSwapBuffer = null;
-            }
+            this._mediaImageDecompressBuffer = null;
+            this._mediaImageBuffer = null;
+            this._mediaImageLineSwapBuffer = null;
             if (this._mediaImageCodecHandle != null)
             {
                 // The decompressor handle is native and is not collected by the GC, so it must be
@@ -876,14 +801,8 @@ namespace sellarel.aviutl.plugins
         /// </summary>
         unsafe private void CloseMediaFileAudio()
         {
-            if (this._mediaAudioDecompressBuffer != null)
-            {
-                this._mediaAudioDecompressBuffer = null;
-            }
-            if (this._mediaAudioBuffer != null)
-            {
-                this._mediaAudioBuffer = null;
-            }
+            this._mediaAudioDecompressBuffer = null;
+            this._mediaAudioBuffer = null;
             if (this._mediaAudioHandle != null)
             {
                 // The stream is closed with flags zero; the handle is cleared afterwards so it is
@@ -897,16 +816,9 @@ namespace sellarel.aviutl.plugins
         /// リソースを開放します。
         /// </summary>
         /// <param name="disposing"><paramref name="disposing"/> に <see cref="Boolean.True"/> を指定して呼び出した場合、このメソッド内から他のインスタンスを参照します。<paramref name="disposing"/> に <see cref="Boolean.False"/> を指定した場合、このメソッド内からのみアンマネージリソースの開放を行います。</param>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.I1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
-            if (disposing)
-            {
-                this.DisposeNoFinalizer();
-            }
-            else
-            {
-                this.DisposeNoFinalizer();
-            }
+            this.DisposeNoFinalizer();
         }
 
         /// <summary>
