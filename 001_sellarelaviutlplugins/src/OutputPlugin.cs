@@ -97,7 +97,7 @@ namespace sellarel.aviutl.plugins
         /// <summary>
         /// 出力処理が中断されたかどうかを示す値を取得します。
         /// </summary>
-        bool IsOutputAborted { [return: MarshalAs(UnmanagedType.I1)] get; }
+        bool IsOutputAborted { get; }
 
         /// <summary>
         /// 指定されたフレームの映像データを取得します。
@@ -224,20 +224,15 @@ namespace sellarel.aviutl.plugins
             }
             // Takes the reference count down to zero in one go; the table and module pointers are
             // cleared only when it reaches zero.
-            if (this._piRefCount > 0)
+            while (this._piRefCount > 0)
             {
-                do
+                this._piRefCount--;
+                if (this._piRefCount < 1)
                 {
-                    var newRefCount = this._piRefCount - 1;
-                    this._piRefCount = newRefCount;
-                    if (newRefCount < 1)
-                    {
-                        this._piRefCount = 0;
-                        this._pi = null;
-                        this._hPlugin = null;
-                    }
+                    this._piRefCount = 0;
+                    this._pi = null;
+                    this._hPlugin = null;
                 }
-                while (this._piRefCount > 0);
             }
         }
 
@@ -253,9 +248,8 @@ namespace sellarel.aviutl.plugins
         {
             // Drops one reference; the plugin table and module pointers are cleared only on the
             // last release, and the count never goes below zero.
-            var newRefCount = this._piRefCount - 1;
-            this._piRefCount = newRefCount;
-            if (newRefCount < 1)
+            this._piRefCount--;
+            if (this._piRefCount < 1)
             {
                 this._piRefCount = 0;
                 this._pi = null;
@@ -269,10 +263,7 @@ namespace sellarel.aviutl.plugins
         /// </summary>
         private int IsAbortProcess()
         {
-            if (this._forceAbort || this._nowInfo.IsOutputAborted)
-                return 1;
-            else
-                return 0;
+            return (this._forceAbort || this._nowInfo.IsOutputAborted) ? 1 : 0;
         }
 
         /// <summary>
@@ -330,33 +321,27 @@ namespace sellarel.aviutl.plugins
             // Example: width 3 gives 9 bytes, stored as 12; width 1 gives 3, stored as 4.
             int srcLineWidth = ((width + 1) * 3 / 4) << 2; // 幅×3バイトを4の倍数に切り上げ
 
-            if (0 < height)
+            uint destPos = 0;
+            byte* srcPtrPrev = src;
+            for (int y = height; y > 0; --y)
             {
-                uint destPos = 0;
-                byte* srcPtrPrev = src;
-                for (int y = height; y > 0; --y)
+                byte* srcPtr = srcPtrPrev;
+                short* destPtr = (short*)(this._nowImage + destPos);
+                // Source bytes come in blue, green, red order.
+                for (int x = width; x > 0; --x)
                 {
-                    byte* srcPtr = srcPtrPrev;
-                    short* destPtr = (short*)(this._nowImage + destPos);
-                    if (0 < width)
-                    {
-                        // Source bytes come in blue, green, red order.
-                        for (int x = width; x > 0; --x)
-                        {
-                            int b = *(srcPtr++);
-                            int g = *(srcPtr++);
-                            int r = *(srcPtr++);
+                    int b = *(srcPtr++);
+                    int g = *(srcPtr++);
+                    int r = *(srcPtr++);
 
-                            *(destPtr++) = (short)(((g * 9655) + 585 >> 10) + ((r * 4918) + 354 >> 10) + ((b * 1875) + 523 >> 10));
-                            *(destPtr++) = (short)(((515 - (g * 5449)) >> 10) + ((240 - (r * 2775)) >> 10) + ((b * 8224) + 256 >> 10));
-                            *(destPtr++) = (short)(((110 - (g * 6887)) >> 10) + ((646 - (b * 1337)) >> 10) + ((r * 8224) + 256 >> 10));
-                        }
-                    }
-                    // The source advances by the padded row width while the destination advances
-                    // by the unpadded width, so the two pointers drift apart row by row.
-                    srcPtrPrev += srcLineWidth;
-                    destPos += widthSize;
+                    *(destPtr++) = (short)(((g * 9655) + 585 >> 10) + ((r * 4918) + 354 >> 10) + ((b * 1875) + 523 >> 10));
+                    *(destPtr++) = (short)(((515 - (g * 5449)) >> 10) + ((240 - (r * 2775)) >> 10) + ((b * 8224) + 256 >> 10));
+                    *(destPtr++) = (short)(((110 - (g * 6887)) >> 10) + ((646 - (b * 1337)) >> 10) + ((r * 8224) + 256 >> 10));
                 }
+                // The source advances by the padded row width while the destination advances
+                // by the unpadded width, so the two pointers drift apart row by row.
+                srcPtrPrev += srcLineWidth;
+                destPos += widthSize;
             }
         }
 
@@ -450,13 +435,11 @@ namespace sellarel.aviutl.plugins
                 Marshal.GetFunctionPointerForDelegate((Delegate)this._handleGetVideoEx.Target).ToPointer();
         }
 
-        [return: MarshalAs(UnmanagedType.I1)]
         unsafe private bool EndOutput(IOutputInfo info)
         {
-            var nowInfo = this._nowInfo;
             // Only the output that is currently running can be ended; any other info object leaves
             // the state unchanged.
-            if (nowInfo != null && (object)nowInfo == (object)info)
+            if (this._nowInfo != null && this._nowInfo == info)
             {
                 this._forceAbort = true;
                 // Blocks the caller, polling every millisecond, until the running output returns;
@@ -484,16 +467,13 @@ namespace sellarel.aviutl.plugins
                 // Callbacks are freed only after output has finished, since the plugin may call
                 // them until then.
                 this.FreeOutputCallbacks();
-                var nowInfoValue = this._nowInfoValue;
-                if (nowInfoValue != null)
+                if (this._nowInfoValue != null)
                 {
                     // The save-file path was allocated from the global heap and is freed before
                     // the struct that holds it is deleted.
-                    var savefile = (long)nowInfoValue->savefile;
-                    if (savefile != 0)
+                    if (this._nowInfoValue->savefile != null)
                     {
-                        var ptr = new IntPtr(savefile);
-                        Marshal.FreeHGlobal(ptr);
+                        Marshal.FreeHGlobal((IntPtr)this._nowInfoValue->savefile);
                     }
                     NativeMethods.Delete(this._nowInfoValue);
                     this._nowInfoValue = null;
@@ -533,10 +513,9 @@ namespace sellarel.aviutl.plugins
         {
             get
             {
-                var fileName = this._fileName;
                 // Example: a plugin file named foo.auo gives foo.auo.auoconf inside
                 // ConfigDataDirPath.
-                return Path.Combine(ConfigDataDirPath, fileName + ".auoconf");
+                return Path.Combine(ConfigDataDirPath, this._fileName + ".auoconf");
             }
         }
 
@@ -589,7 +568,6 @@ namespace sellarel.aviutl.plugins
         /// </summary>
         public bool HasConfig
         {
-            [return: MarshalAs(UnmanagedType.I1)]
             get
             {
                 return this._hasConfig;
@@ -660,16 +638,9 @@ namespace sellarel.aviutl.plugins
         /// リソースを開放します。
         /// </summary>
         /// <param name="disposing"><paramref name="disposing"/> に <see cref="Boolean.True"/> を指定して呼び出した場合、このメソッド内から他のインスタンスを参照します。<paramref name="disposing"/> に <see cref="Boolean.False"/> を指定した場合、このメソッド内からのみアンマネージリソースの開放を行います。</param>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.I1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
-            if (disposing)
-            {
-                this.DisposeNoFinalizer();
-            }
-            else
-            {
-                this.DisposeNoFinalizer();
-            }
+            this.DisposeNoFinalizer();
         }
 
         /// <summary>
