@@ -70,10 +70,8 @@ namespace sellarel.nive.aviutlPluginPorts
             }
 
             // 負の場合は戻す
-            long result_numerator = (isMinus) ? -numerator : numerator;
-
             // 割られる数（分子）が先
-            Numerator = (int)result_numerator;
+            Numerator = (int)((isMinus) ? -numerator : numerator);
             Denominator = (int)denominator;
         }
     }

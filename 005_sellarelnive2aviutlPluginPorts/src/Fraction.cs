@@ -27,35 +27,34 @@ namespace sellarel.nive2.aviutlPluginPorts
         {
             // The sign is set aside so the loop works on the magnitude and only the numerator
             // carries it.
-            bool sign = (value < 0.0);
+            bool isMinus = (value < 0.0);
             value = Math.Abs(value);
-            long iv, ret = 1;
+            long numerator, denominator = 1;
             // Example: 0.25 gives 2.5 over 10, then 25 over 100, so 25/100. The result is not
             // reduced.
             while (true)
             {
-                iv = (long)value;
-                if (iv > int.MaxValue)
+                numerator = (long)value;
+                if (numerator > int.MaxValue)
                 {
                     throw new ArgumentOutOfRangeException("value", value, "浮動小数点数値を分数値に変換できません。");
                 }
 
-                if (value == iv) { break; }
+                if (value == numerator) { break; }
                 value *= 10;
                 // Stops before the numerator or denominator would exceed int range, keeping the
                 // last exact-so-far pair.
                 if (value > int.MaxValue) { break; }
-                ret *= 10;
-                if (ret > int.MaxValue)
+                denominator *= 10;
+                if (denominator > int.MaxValue)
                 {
-                    ret /= 10;
+                    denominator /= 10;
                     break;
                 }
             }
 
-            long v = sign ? -iv : iv;
-            Numerator = (int)v;
-            Denominator = (int)ret;
+            Numerator = (int)(isMinus ? -numerator : numerator);
+            Denominator = (int)denominator;
         }
     }
 }
