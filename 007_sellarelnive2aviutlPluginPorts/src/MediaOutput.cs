@@ -54,20 +54,20 @@ namespace sellarel.nive2.aviutlPluginPorts
 			{
 				throw new ArgumentException("指定した出力プラグインファイルは存在しません。", "auoFilePath");
 			}
-			OutputPlugin p1 = null;
+			OutputPlugin plugin = null;
 			try
 			{
 				// The plugin's own folder is made the current directory while it loads, so that it
 				// can find files beside it. The pop in finally keeps the stack balanced even when
 				// loading throws.
 				CurrentDirectoryStack.Instance.Push(Path.GetDirectoryName(auoFilePath));
-				p1 = new OutputPlugin(auoFilePath);
+				plugin = new OutputPlugin(auoFilePath);
 			}
 			finally
 			{
 				CurrentDirectoryStack.Instance.Pop();
 			}
-			return p1;
+			return plugin;
 		}
 		private void FreeOutputPlugin()
 		{
@@ -105,20 +105,20 @@ namespace sellarel.nive2.aviutlPluginPorts
 				// FileFilter のうち、最初の拡張子を抜き出す処理。
 				this._correspondType = _plugin.FileFilter;
 				this._defaultExt = "";
-				int s1;
+				int start;
 				// This takes the first extension that follows the first '|' of a filter such as
 				// "AVI (*.avi)|*.avi;*.avi2", giving ".avi". If there is no '|', no '.', or the
 				// text holds an invalid file name character, the result stays "".
-				if ((s1 = _correspondType.IndexOf('|')) >= 0)
+				if ((start = _correspondType.IndexOf('|')) >= 0)
 				{
-					if ((s1 = _correspondType.IndexOf('.', s1 + 1)) >= 0)
+					if ((start = _correspondType.IndexOf('.', start + 1)) >= 0)
 					{
-						int s2;
-						if ((s2 = _correspondType.IndexOfAny(new char[] { ';', '|' }, s1 + 1)) < 0)
+						int end;
+						if ((end = _correspondType.IndexOfAny(new char[] { ';', '|' }, start + 1)) < 0)
 						{
-							s2 = _correspondType.Length;
+							end = _correspondType.Length;
 						}
-						string ext = _correspondType.Substring(s1, s2 - s1);
+						string ext = _correspondType.Substring(start, end - start);
 						if (ext.IndexOfAny(Path.GetInvalidFileNameChars()) < 0)
 						{
 							this._defaultExt = ext;
