@@ -280,7 +280,7 @@ namespace sellarel.nive.aviutlPluginPorts
 				// then at 30/1 a frame would be 5880 bytes. At 30000/1001 it would be 5885.88,
 				// which truncates to 5885 and rounds down to 5884.
 				int size = (int)((long)AudioSizePerSecond * _frameRate.Denominator / _frameRate.Numerator);
-				return size / 4 * 4;
+				return size / OutputAudioSampleSize * OutputAudioSampleSize;
 			}
 		}
 		/// <summary>
@@ -290,8 +290,7 @@ namespace sellarel.nive.aviutlPluginPorts
 		{
 			get
 			{
-				// A sample here is 4 bytes, matching OutputAudioSampleSize.
-				return AudioFrameSize / 4;
+				return AudioFrameSize / OutputAudioSampleSize;
 			}
 		}
 		/// <summary>
