@@ -61,6 +61,18 @@ namespace sellarel.aviutl.plugins
             return (byte)(value < 0 ? 0 : value > 255 ? 255 : (int)(value + 0.5));
         }
 
+        /// <summary>
+        /// Auto takes BT.709 for frames 720 rows high or more and BT.601 below.
+        /// </summary>
+        internal static Yuy2ColorMatrixType ChooseColorMatrix(Yuy2ColorMatrixType matrix, int height)
+        {
+            if (matrix == Yuy2ColorMatrixType.Auto)
+            {
+                matrix = (height >= 720) ? Yuy2ColorMatrixType.BT709 : Yuy2ColorMatrixType.BT601;
+            }
+            return matrix;
+        }
+
         unsafe private void DisposeNoFinalizer()
         {
             this.CloseMediaFile();
@@ -338,11 +350,7 @@ namespace sellarel.aviutl.plugins
 
         unsafe private void ConvertYuy2(byte* src, byte* dst, int width, int height)
         {
-            var matrix = this._yuy2ColorMatrix;
-            if (matrix == Yuy2ColorMatrixType.Auto)
-            {
-                matrix = (height >= 720) ? Yuy2ColorMatrixType.BT709 : Yuy2ColorMatrixType.BT601;
-            }
+            var matrix = ChooseColorMatrix(this._yuy2ColorMatrix, height);
             int stride = (width + 1) / 2 * 4;
             for (int y = 0; y < height; y++)
             {

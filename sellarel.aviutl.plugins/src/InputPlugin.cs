@@ -289,8 +289,8 @@ namespace sellarel.aviutl.plugins
         /// the bitmap header.
         /// </summary>
         const uint BI_BITFIELDS = 3;
-        const uint FCC_YUY2 = 0x32595559;
-        const uint FCC_YC48 = 0x38344359;
+        internal const uint FCC_YUY2 = 0x32595559;
+        internal const uint FCC_YC48 = 0x38344359;
 
         string _filePath;
         string _fileName;

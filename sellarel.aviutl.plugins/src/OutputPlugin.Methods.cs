@@ -12,9 +12,6 @@ namespace sellarel.aviutl.plugins
 
     public partial class OutputPlugin
     {
-        const uint FCC_YUY2 = 0x32595559;
-        const uint FCC_YC48 = 0x38344359;
-
         /// <summary>
         /// 出力プラグインを読み込み、初期化して、前回の設定データを渡します。
         /// </summary>
@@ -147,7 +144,7 @@ namespace sellarel.aviutl.plugins
             {
                 return this.GetVideoProcess(frame);
             }
-            if (format != FCC_YUY2 && format != FCC_YC48)
+            if (format != InputPlugin.FCC_YUY2 && format != InputPlugin.FCC_YC48)
             {
                 return null;
             }
@@ -158,7 +155,7 @@ namespace sellarel.aviutl.plugins
             }
             fixed (byte* src = data)
             {
-                if (format == FCC_YC48)
+                if (format == InputPlugin.FCC_YC48)
                 {
                     this.PutPixelYcData(src);
                 }
@@ -182,11 +179,7 @@ namespace sellarel.aviutl.plugins
             int destLineWidth = (width + 1) / 2 * 4;
             this.InitNowImage((uint)(destLineWidth * height));
 
-            var matrix = this._nowYuy2ColorMatrix;
-            if (matrix == Yuy2ColorMatrixType.Auto)
-            {
-                matrix = (height >= 720) ? Yuy2ColorMatrixType.BT709 : Yuy2ColorMatrixType.BT601;
-            }
+            var matrix = InputPlugin.ChooseColorMatrix(this._nowYuy2ColorMatrix, height);
             double kr = (matrix == Yuy2ColorMatrixType.BT709) ? 0.2126 : 0.299;
             double kb = (matrix == Yuy2ColorMatrixType.BT709) ? 0.0722 : 0.114;
             bool compressed = this._nowYuy2Scale == Yuy2ScaleType.Compressed;
